@@ -623,6 +623,7 @@ namespace MsSqlServer
 				{
 					m_tx.Rollback("stmt");
 				}
+				Console.WriteLine("error: " + e.Message + " in: " + sql.Substring(0, Math.Min(sql.Length, 300)));
 				o.Error(50000, 16, (e as PostgresException)?.MessageText ?? e.Message);
 				o.Done(token, 0x03, 0, 0);
 				return false;
