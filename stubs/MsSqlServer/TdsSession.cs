@@ -46,7 +46,14 @@ namespace MsSqlServer
 			{
 				foreach (Action action in m_work.GetConsumingEnumerable())
 				{
-					action();
+					try
+					{
+						action();
+					}
+					catch (Exception)
+					{
+						m_client.Close();
+					}
 				}
 			}) { IsBackground = true }.Start();
 			try
@@ -78,10 +85,24 @@ namespace MsSqlServer
 			}
 			finally
 			{
-				m_current?.Cancel();
+				Cancel();
 				m_client.Close();
 				m_work.Add(() => m_pg?.Dispose());
 				m_work.CompleteAdding();
+			}
+		}
+
+		/// <summary>
+		/// Cancel the running statement, if any.
+		/// </summary>
+		void Cancel()
+		{
+			try
+			{
+				m_current?.Cancel();
+			}
+			catch (Exception)
+			{
 			}
 		}
 
@@ -120,7 +141,7 @@ namespace MsSqlServer
 				case 0x10: Login(body); break;
 				case 0x06:
 					m_attention = true;
-					m_current?.Cancel();
+					Cancel();
 					m_work.Add(() =>
 					{
 						m_attention = false;

@@ -12,7 +12,7 @@ namespace MsSqlServer
 		public static readonly Regex Use = new Regex(@"^\s*use\s+" + Name + @"\s*;?\s*$", Opts);
 		public static readonly Regex Attach = new Regex(@"^\s*exec\s+sp_attach_db\s+'((?:[^']|'')*)'\s*,\s*'((?:[^']|'')*)'", Opts);
 		public static readonly Regex BulkMetadata = new Regex(@"^\s*select\s+@@trancount\s*;.*sp_tablecollations_100\s+N'((?:[^']|'')*)'", Opts);
-		public static readonly Regex InsertBulk = new Regex(@"^\s*insert\s+bulk\s+(\S+)\s*\(", Opts);
+		public static readonly Regex InsertBulk = new Regex(@"^\s*insert\s+bulk\s+((?:" + Name + @"\.?)+)", Opts);
 
 		// Statement rewrites, tried in order on each statement's T-SQL.
 		static readonly (Regex, MatchEvaluator)[] s_statements =

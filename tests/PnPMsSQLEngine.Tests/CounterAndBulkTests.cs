@@ -38,7 +38,7 @@ namespace PnPMsSQLEngine.Tests
 			Assert.Equal(1101, counter.NextValue);
 			Assert.Equal(1500, Join(engine).GetCounter("Pipe", "seq").NextValue);
 			other.Disconnect();
-			engine.Disconnect();
+			engine.DropDatabase();
 		}
 
 		[Fact]
@@ -83,7 +83,7 @@ namespace PnPMsSQLEngine.Tests
 			Assert.Equal(301, read.Rows.Count);
 			Assert.Equal(new object[] { 7, "P-7", new string('n', 140), 1.75, false, uid }, read.Rows.Find(7).ItemArray);
 			Assert.Equal(new object[] { 301, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value }, read.Rows.Find(301).ItemArray);
-			engine.Disconnect();
+			engine.DropDatabase();
 		}
 	}
 }

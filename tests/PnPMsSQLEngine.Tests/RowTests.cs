@@ -82,7 +82,7 @@ namespace PnPMsSQLEngine.Tests
 				command.Parameters[1].Value = 1;
 				Assert.Equal(new[] { 2, 4 }, Ids(command.ExecuteReader()));
 			}
-			engine.Disconnect();
+			engine.DropDatabase();
 		}
 
 		[Fact]
@@ -117,7 +117,7 @@ namespace PnPMsSQLEngine.Tests
 			Assert.Equal(new[] { 2, 6 }, Ids(engine.GetReader("Pipe", "id", null, null, null, false, null)));
 			engine.DeleteRows("Pipe", "id", null);
 			Assert.False(engine.TableHasRows("Pipe"));
-			engine.Disconnect();
+			engine.DropDatabase();
 		}
 
 		[Fact]
@@ -141,7 +141,7 @@ namespace PnPMsSQLEngine.Tests
 			engine.CommitTransaction();
 			Assert.Equal(new[] { 2 }, Ids(other.GetReader("Pipe", "id", null, null, null, false, null)));
 			other.Disconnect();
-			engine.Disconnect();
+			engine.DropDatabase();
 		}
 
 		[Fact]
@@ -168,7 +168,7 @@ namespace PnPMsSQLEngine.Tests
 			holder.AbortTransaction();
 			Assert.True(engine.TableHasRows("Pipe"));
 			holder.Disconnect();
-			engine.Disconnect();
+			engine.DropDatabase();
 		}
 	}
 }

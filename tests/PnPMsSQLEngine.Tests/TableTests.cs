@@ -53,7 +53,7 @@ namespace PnPMsSQLEngine.Tests
 			Assert.False(engine.TableExists("Pipe"));
 			Assert.False(engine.TableExists("Pipe_PNP"));
 			engine.DropTable("Pipe");
-			engine.Disconnect();
+			engine.DropDatabase();
 		}
 
 		[Fact]
@@ -115,7 +115,7 @@ namespace PnPMsSQLEngine.Tests
 			engine.DropViewDefinition(derived, baseTab);
 			Assert.False(engine.TableExists("Valve_PNP"));
 			Assert.True(engine.TableExists("Part_PNP"));
-			engine.Disconnect();
+			engine.DropDatabase();
 		}
 	}
 }
