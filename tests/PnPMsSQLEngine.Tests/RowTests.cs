@@ -108,7 +108,7 @@ namespace PnPMsSQLEngine.Tests
 			List<UpdateStatus> statuses = new List<UpdateStatus>();
 			engine.RowUpdated += (sender, e) => statuses.Add(e.Status);
 			engine.UpdateTable(read);
-			Assert.Equal(3, statuses.Count);
+			Assert.Equal(new[] { UpdateStatus.ErrorsOccurred, UpdateStatus.Continue, UpdateStatus.Continue }, statuses);
 			Assert.Equal("B2", Server.Scalar(engine, "select [tag] from [dbo].[Pipe] where [id]=2"));
 			Assert.Equal(new[] { 2 }, Ids(engine.GetReader("Pipe", "id", null, null, null, false, null)));
 
