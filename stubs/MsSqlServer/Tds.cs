@@ -9,7 +9,7 @@ namespace MsSqlServer
 	/// <summary>Builds a response message.</summary>
 	public class TdsWriter
 	{
-		static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+		public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };	// SQL_Latin1_General_CP1_CI_AS
 		readonly MemoryStream m_buf = new MemoryStream();
 
 		public byte[] ToArray() => m_buf.ToArray();

@@ -258,7 +258,7 @@ namespace MsSqlServer
 			}
 			int packetSize = BitConverter.ToInt32(body, 8);
 			o.EnvChange(1, m_db, "master");
-			o.EnvChange(7, new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }, new byte[0]);
+			o.EnvChange(7, TdsWriter.Collation, new byte[0]);
 			o.EnvChange(4, packetSize.ToString(), "4096");
 			o.Token(0xAD, w => { w.U8(1); w.Bytes(new byte[] { 0x74, 0, 0, 4 }); w.BVar("Microsoft SQL Server"); w.Bytes(new byte[] { 15, 0, 0x07, 0xD0 }); });
 			o.Done(0xFD, 0, 0, 0);
@@ -387,7 +387,7 @@ namespace MsSqlServer
 			else if ((m = Translator.BulkMetadata.Match(text)).Success)
 			{
 				// What SqlBulkCopy asks first: the destination's columns and their collations.
-				string tab = Translator.ToPg(m.Groups[1].Value.Replace("''", "'"), m_db)[0];
+				string tab = Translator.Requote(m.Groups[1].Value.Replace("''", "'"));
 				RunAll(o, new List<string>
 				{
 					"select (now() <> statement_timestamp())::int as trancount",
@@ -399,7 +399,7 @@ namespace MsSqlServer
 			}
 			else if ((m = Translator.InsertBulk.Match(text)).Success)
 			{
-				m_bulkTable = Translator.ToPg(m.Groups[1].Value, m_db)[0];
+				m_bulkTable = Translator.Requote(m.Groups[1].Value);
 				o.Done(0xFD, 0, 0, 0);
 			}
 			else

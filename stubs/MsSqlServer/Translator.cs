@@ -122,7 +122,7 @@ namespace MsSqlServer
 		/// <summary>
 		/// [names] become "names", N'strings' plain strings, and the rest is rewritten word by word.
 		/// </summary>
-		static string Requote(string sql)
+		public static string Requote(string sql)
 		{
 			StringBuilder result = new StringBuilder();
 			int code = 0;					// start of the text outside quotes
