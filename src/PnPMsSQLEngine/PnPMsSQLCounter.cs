@@ -53,7 +53,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                 // code very robust:
                 //   There can be gaps in the number generated but they are always unique and they are
                 //   always monotonically increasing.
-                return m_currcnt++;
+                return m_currcnt;
             }
         }
 

@@ -14,6 +14,14 @@ namespace PnPMsSQLEngine.Tests
 			protected override object Invoke(MethodInfo targetMethod, object[] args) => null;
 		}
 
+		class UnopenedEngine : PnPMsSQLDbEngine
+		{
+			public UnopenedEngine(string dataSource)
+			{
+				Connection = new SqlConnection("Data Source=" + dataSource);
+			}
+		}
+
 		[Fact]
 		public void ConnectByParametersPingAndDisconnect()
 		{
@@ -62,8 +70,12 @@ namespace PnPMsSQLEngine.Tests
 		}
 
 		[Fact]
-		public void LocalDatabaseIsThisMachineWithAnInstance()
+		public void LocalDatabaseIsThisMachineWithOrWithoutAnInstance()
 		{
+			foreach (string alias in new[] { ".", "(local)", "LocalHost", Environment.MachineName })
+			{
+				Assert.True(new UnopenedEngine(alias).IsLocalDatabase);
+			}
 			Dictionary<string, object> p = Server.Params();
 			p["Data Source"] = "localhost\\PLANT," + Server.Address.Split(',')[1];
 			PnPMsSQLDbEngine engine = new PnPMsSQLDbEngine();

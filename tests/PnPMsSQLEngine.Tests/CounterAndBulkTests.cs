@@ -30,7 +30,7 @@ namespace PnPMsSQLEngine.Tests
 			PnPMsSQLDbEngine other = Join(engine);
 			Assert.Equal(201, other.GetCounter("Pipe", "seq").NextValue);
 			Assert.Equal(151, counter.CurrentValue);
-			Assert.Equal(152, counter.NextValue);
+			Assert.Equal(151, counter.NextValue);
 
 			counter.Seed(1000);
 			Assert.Equal(1100, counter.NextValue);

@@ -46,8 +46,9 @@ namespace PnPMsSQLEngine.Tests
 				new PnPCompareExpression("Size", ">", 2.5),
 				new PnPCompareExpression("Flag", "=", true),
 				new PnPCompareExpression("Note", "=", null),
-				new PnPCompareExpression("Uid", "=", Guid.Empty));
-			Assert.Equal("([Tag]]Name] = N'O''Brien' and [Size] > 2.5 and [Flag] = 1 and [Note] = NULL and [Uid] = '00000000-0000-0000-0000-000000000000')",
+				new PnPCompareExpression("Uid", "=", Guid.Empty),
+				new PnPCompareExpression("Made", "<", new DateTime(2026, 12, 11, 9, 30, 5, 250)));
+			Assert.Equal("([Tag]]Name] = N'O''Brien' and [Size] > 2.5 and [Flag] = 1 and [Note] = NULL and [Uid] = '00000000-0000-0000-0000-000000000000' and [Made] < '2026-12-11T09:30:05.250')",
 				filter.ToSQLString(formatter));
 		}
 	}

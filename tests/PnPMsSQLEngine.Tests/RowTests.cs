@@ -114,6 +114,7 @@ namespace PnPMsSQLEngine.Tests
 
 			AddRows(engine, tab, new object[] { 5, "E", 5.0, true }, new object[] { 6, "F", 6.0, true });
 			engine.DeleteRows("Pipe", "id", new LinkedList<int>(new[] { 5 }));
+			engine.DeleteRows("Pipe", "id", new LinkedList<int>());
 			Assert.Equal(new[] { 2, 6 }, Ids(engine.GetReader("Pipe", "id", null, null, null, false, null)));
 			engine.DeleteRows("Pipe", "id", null);
 			Assert.False(engine.TableHasRows("Pipe"));

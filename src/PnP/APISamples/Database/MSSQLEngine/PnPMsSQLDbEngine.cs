@@ -528,12 +528,12 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
 				if (indexOfBackslash > 0) 
 				{
 					computerName = dataSource.Substring(0, indexOfBackslash);
-					if ((string.Compare(computerName, ".", StringComparison.OrdinalIgnoreCase) == 0) ||
-						 (string.Compare(computerName, "(local)", StringComparison.OrdinalIgnoreCase) == 0) ||
-						 (string.Compare(computerName, "localhost", StringComparison.OrdinalIgnoreCase) == 0))
-					{
-						computerName = System.Environment.MachineName;
-					}
+				}
+				if ((string.Compare(computerName, ".", StringComparison.OrdinalIgnoreCase) == 0) ||
+					 (string.Compare(computerName, "(local)", StringComparison.OrdinalIgnoreCase) == 0) ||
+					 (string.Compare(computerName, "localhost", StringComparison.OrdinalIgnoreCase) == 0))
+				{
+					computerName = System.Environment.MachineName;
 				}
 				
 				if (string.Compare(computerName, System.Environment.MachineName, StringComparison.OrdinalIgnoreCase) == 0) 
@@ -860,6 +860,14 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
 
 			try
 			{
+				//
+				//No rowids specified.
+				//
+				if (rowids != null && rowids.Count == 0)
+				{
+					return;
+				}
+
 				//
 				//Construct SQLCommand.
 				//

@@ -55,6 +55,10 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
 			{
 				return "N'" + value.ToString().Replace("'", "''") + "'";
 			}
+			if (value is DateTime)
+			{
+				return "'" + ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
+			}
 			if (value is Guid)
 			{
 				return "'" + value.ToString() + "'";
