@@ -253,10 +253,10 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
 				return;
 			}
 
-			SqlConnection simplerConn = (SqlConnection)this.Connection;
-            string dbname = simplerConn.Database;
+			SqlConnection sqlConn = (SqlConnection)this.Connection;
+            string dbname = sqlConn.Database;
 
-			SqlCommand command = (SqlCommand) simplerConn.CreateCommand();
+			SqlCommand command = sqlConn.CreateCommand();
 			command.CommandText = "use [master]";
 			command.ExecuteNonQuery();                 
 
@@ -2319,7 +2319,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
             return string.Format(CultureInfo.InvariantCulture, "[{0}].{1}", m_schema, ToIdentifier(tabname));
         }
 
-        private static int MAXTABLENAME { get; } = 56;
-		private static int DB_E_NOTABLE { get; } = unchecked((int)0x80131904);
+        private const int MAXTABLENAME = 56;
+		private const int DB_E_NOTABLE = unchecked((int)0x80131904);
     }
 }
