@@ -1,5 +1,5 @@
-// The host's part, as Plant 3D would play it: create the SQL Server engine and drive each job
-// once, printing what each step returned.
+// The host's part, as Plant 3D would play it: create the SQL Server engine and drive each of its
+// operations once, printing what each step returned.
 // Settings: arguments [server [user [password]]], else PNP_MSSQL_PORT, PNP_MSSQL_USER and
 // PNP_MSSQL_PASSWORD, defaulting to what scripts/with-server.sh starts.
 using System.Collections.Specialized;
