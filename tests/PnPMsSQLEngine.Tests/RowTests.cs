@@ -63,6 +63,7 @@ namespace PnPMsSQLEngine.Tests
 			Assert.Equal(new[] { 4, 2 }, Ids(engine.GetReader("Pipe", "id", null, filter, null, false, desc)));
 			Assert.Equal(new[] { 2 }, Ids(engine.GetReader("Pipe", "id", new LinkedList<int>(new[] { 1, 2, 3 }), filter, null, false, null)));
 			Assert.Null(engine.GetReader("Pipe", "id", new LinkedList<int>(), null, null, false, null));
+			Assert.Equal(4, Ids(engine.GetReader("Pipe", "id", null, null, null, false, new List<PnPSortItem>())).Count);
 			List<PnPSortItem> bySize = new List<PnPSortItem> { new PnPSortItem { SortColumn = "size", SortDirection = ListSortDirection.Descending } };
 			using (IDataReader reader = engine.GetReader("Pipe", "id", null, null, new StringCollection { "size" }, true, bySize))
 			{

@@ -774,7 +774,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                 //
                 //Setup order by.
                 //
-                if (orderBy != null)
+                if (orderBy != null && orderBy.Count > 0)
                 {
                     bool bFirst = false;
                     sqlstr.Append(" order by ");
@@ -1415,6 +1415,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
 						  }
 						  catch(Exception)
 						  {
+							throw;
 						  }
 						}
 					}
